@@ -1,0 +1,12 @@
+using Obrotro.DeliveryServices.WingImpl.Providers;
+
+namespace com.obrotro.wing.core.ftaprovider
+{
+    public class FTAProviderFactory : ITransformerFactory
+    {
+        public ITransformer CreateTransformer(StaticEnvironmentAdaptor staticEnv, IProvider source, com.obrotro.wing.config.Configuration configuration, System.Collections.Generic.Dictionary<string, object> parameters)
+        {
+            return new FTAProvider(source);
+        }
+    }
+}
