@@ -4,6 +4,7 @@ using System.Globalization;
 using com.obrotro.authentication;
 using com.obrotro.authentication.tokens;
 using com.obrotro.wing.types;
+using ServiceLocation = com.obrotro.wing.types.ServiceAddress;
 
 namespace com.obrotro.wing
 {
