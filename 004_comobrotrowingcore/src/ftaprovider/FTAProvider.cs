@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using com.obrotro.wing;
 using com.obrotro.wing.core.mpssource;
+using QueryStatus = com.obrotro.wing.webpn.SearchStatus;
 using System;
 
 namespace com.obrotro.wing.core.ftaprovider

@@ -1,4 +1,5 @@
 using Obrotro.DeliveryServices.WingImpl.Providers;
+using com.obrotro.wing.core.mpssource;
 
 namespace com.obrotro.wing.core.ftaprovider
 {
