@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Obrotro.DeliveryServices.CoreUtilities
 {
@@ -67,6 +68,27 @@ namespace Obrotro.DeliveryServices.CoreUtilities
         public static string ToArrayString(this IEnumerable<string> values)
         {
             return "[" + string.Join(", ", values) + "]";
+        }
+
+        /// <summary>Whether there are no items (or no collection).</summary>
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> items)
+        {
+            return items == null || !items.Any();
+        }
+
+        /// <summary>Each item converted.</summary>
+        public static TOutput[] ConvertArray<TInput, TOutput>(this TInput[] items, Converter<TInput, TOutput> converter)
+        {
+            return Array.ConvertAll(items, converter);
+        }
+
+        /// <summary>Calls the action for each item.</summary>
+        public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (T item in items)
+            {
+                action(item);
+            }
         }
     }
 }

@@ -272,6 +272,19 @@ namespace com.obrotro.wing.types
             this.name = name;
         }
 
+        /// <summary>The type of an XML service error id, or null when the id is not a desktop's.</summary>
+        public static DesktopUnavailableErrorType fromErrorId(String errorId)
+        {
+            foreach (var type in new[] { NO_AVAILABLE_WORKSTATION, CONNECTION_REFUSED, RESOURCE_UNAVAILABLE })
+            {
+                if (String.Equals(type.name, errorId, StringComparison.OrdinalIgnoreCase))
+                {
+                    return type;
+                }
+            }
+            return null;
+        }
+
         public override String ToString()
         {
             return this.name;

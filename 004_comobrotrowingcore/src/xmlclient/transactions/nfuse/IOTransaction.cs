@@ -3,21 +3,12 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Web;
 
-using com.obrotro.authentication.adapters;
-using com.obrotro.authentication.provider.service.ticket;
-using com.obrotro.authentication.sid;
 using com.obrotro.authentication.tokens;
-using com.obrotro.wi.http;
 using com.obrotro.wi.types;
-using com.obrotro.wing.client.ui.xmlclient.data.resources;
 using com.obrotro.wing.core.mpssource;
-using com.obrotro.wing.core.mpssourceimpl;
-using com.obrotro.wing.core.trace;
 using com.obrotro.wing.core.xmlclient;
 using com.obrotro.wing.core.xmlclient.types;
 using com.obrotro.wing.core.xmlclient.util;
-using com.obrotro.wing.httpclient;
-using com.obrotro.wing.locale;
 using com.obrotro.wing.util;
 using com.obrotro.wing.types;
 using com.obrotro.xml.rt;
@@ -30,7 +21,7 @@ using Obrotro.DeliveryServices.WingImpl.Adaptors;
 using System;
 using System.Linq;
 
-using Xml.RT;
+using com.obrotro.wing.NFuseProtocol;
 
 using WiTypes = com.obrotro.wi.types;
 
@@ -69,7 +60,7 @@ namespace com.obrotro.wing.core.xmlclient.transactions.nfuse
 				if (response.ErrorId.Equals("no-available-workstation") || response.ErrorId.Equals("connection-refused") || response.ErrorId.Equals("resource-unavailable"))
 				{
 					string assignmentTargetName = DesktopDisplayName ?? NameToAssign;    // include the generated desktop name if available
-					handleResponseError(response, AccessToken.UserIdentity, assignmentTargetName);
+					handleResponseError(response, AccessToken.AccountIdentity, assignmentTargetName);
 				}
 				else
 				{

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Obrotro.DeliveryServices.Diagnostics;
 using Obrotro.DeliveryServices.WingImpl.Adaptors;
-using Obrotro.DeliveryServices.WingImpl.Transactions;
 using Obrotro.DeliveryServices.ServiceLocator;
 using com.obrotro.authentication.tokens;
 using com.obrotro.wing.core.mpssource;
