@@ -53,3 +53,30 @@ catch (InternalException e)
 {
     Console.WriteLine("a launch reference without a ticket tag: InternalException " + e.Message);
 }
+
+var assignment = new DesktopAssignmentTransaction(io, service) { AccessToken = alice, NameToAssign = "Windows 11", DesktopDisplayName = "Windows 11 Desktop", ClientName = "LAPTOP7" };
+assignment.transact();
+Console.WriteLine("desktop assigned: " + assignment.DesktopHostName);
+try
+{
+    new DesktopAssignmentTransaction(io, service) { AccessToken = alice, NameToAssign = "Windows 10", DesktopDisplayName = "Windows 10 Desktop" }.transact();
+}
+catch (com.obrotro.wing.DesktopUnavailableException e)
+{
+    Console.WriteLine("no desktop free: {0} ({1})", e.ErrorType, e.InnerException.Message);
+}
+
+Action<string, ReconnectTransaction> PrintSessions = (title, transaction) =>
+{
+    transaction.transact();
+    Console.WriteLine("{0}: {1}{2}", title, string.Join(", ", transaction.ReconnectAppData.Select(app => app.AppName + " (" + app.SessionId + " on " + app.HostId + ")")),
+        transaction.WorkspaceControlPartialFailure ? " - partial" : "");
+};
+PrintSessions("alice's sessions to reconnect on laptop-7", new ReconnectTransaction(io, service, alice, "laptop-7", "LAPTOP7", "ica30", "win32", true, false));
+new DisconnectTransaction(io, service, alice, "desktop-3", "DESKTOP3", "ica30", "win32").transact();
+PrintSessions("after a disconnect on desktop-3, the disconnected ones", new ReconnectTransaction(io, service, alice, "laptop-7", "LAPTOP7", "ica30", "win32", false, false));
+new LogoffTransaction(io, service, alice, "desktop-3", "DESKTOP3", "ica30", "win32").transactAsync().Wait();
+PrintSessions("after a logoff on desktop-3, all", new ReconnectTransaction(io, service, alice, "laptop-7", "LAPTOP7", "ica30", "win32", true, true));
+var partial = new ReconnectTransaction(io, service, bob, "kiosk-1", "KIOSK1", "ica30", "win32", false, false);
+PrintSessions("bob's (one farm answers in part)", partial);
+Console.WriteLine("leasing status of the last answer: {0}", partial.LeasingStatus.HasValue ? partial.LeasingStatus.ToString() : "none");

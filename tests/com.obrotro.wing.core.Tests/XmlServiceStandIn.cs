@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using com.obrotro.wing.config;
 using com.obrotro.wing.core.mpssource;
 
@@ -15,7 +14,7 @@ namespace com.obrotro.wing.core.Tests
     public sealed class XmlServiceStandIn : IDisposable
     {
         private readonly Process process;
-        private readonly StringBuilder log = new StringBuilder();
+        private readonly string log = Path.GetTempFileName();
 
         public XmlServiceStandIn(string arguments = "")
         {
@@ -29,30 +28,28 @@ namespace com.obrotro.wing.core.Tests
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             }
             string script = Path.Combine(root, "stubs", "xmlservice.py");
-            process = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port " + port + " " + arguments)
+            process = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port " + port + " --log \"" + log + "\" " + arguments)
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
+                RedirectStandardOutput = true
             });
-            process.ErrorDataReceived += (sender, e) => { lock (log) { log.AppendLine(e.Data); } };
-            process.BeginErrorReadLine();
             process.StandardOutput.ReadLine();
             Service = new MPSService(new MPSConnectionConfig("localhost:" + port));
         }
 
         public MPSService Service { get; private set; }
 
-        /// <summary>The requests the stand-in received, one a line.</summary>
+        /// <summary>The requests the stand-in received, one a line (each logged before it was answered).</summary>
         public string Log
         {
-            get { lock (log) { return log.ToString(); } }
+            get { return File.ReadAllText(log); }
         }
 
         public void Dispose()
         {
             process.Kill();
             process.Dispose();
+            File.Delete(log);
         }
     }
 }
