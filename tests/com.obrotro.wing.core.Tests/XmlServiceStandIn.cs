@@ -1,10 +1,8 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using com.obrotro.wing.config;
 using com.obrotro.wing.core.mpssource;
+using Tests.Shared;
 
 namespace com.obrotro.wing.core.Tests
 {
@@ -13,28 +11,13 @@ namespace com.obrotro.wing.core.Tests
     /// </summary>
     public sealed class XmlServiceStandIn : IDisposable
     {
-        private readonly Process process;
         private readonly string log = Path.GetTempFileName();
+        private readonly StandInProcess process;
 
         public XmlServiceStandIn(string arguments = "")
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            }
-            string script = Path.Combine(root, "stubs", "xmlservice.py");
-            process = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" --port " + port + " --log \"" + log + "\" " + arguments)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            process.StandardOutput.ReadLine();
-            Service = new MPSService(new MPSConnectionConfig("localhost:" + port));
+            process = new StandInProcess("xmlservice.py", "--log \"" + log + "\" " + arguments);
+            Service = new MPSService(new MPSConnectionConfig("localhost:" + process.Port));
         }
 
         public MPSService Service { get; private set; }
@@ -47,7 +30,6 @@ namespace com.obrotro.wing.core.Tests
 
         public void Dispose()
         {
-            process.Kill();
             process.Dispose();
             File.Delete(log);
         }

@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
+using TracingHelpers;
 
 namespace Telemetry.Tracing
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Collections;
 using System.Text;
 using Newtonsoft.Json;
+using TelemetrySvcMsgLib;
 
 namespace Telemetry.Tracing
 {
@@ -76,6 +77,7 @@ namespace Telemetry.Tracing
             }
 
             Buffer.BlockCopy(srcBuffer, 0, _outputBuffer, _offset, _count);
+            _buffer = null;
             if (srcBuffer.Length > _count)
             {
                 _buffer = new byte[srcBuffer.Length - _count];
@@ -155,6 +157,7 @@ namespace Telemetry.Tracing
                     {
                         if (TryFillBuffer(_encoding.GetBytes(",")))
                         {
+                            _buffer = _encoding.GetBytes(JsonConvert.SerializeObject(items.Current));
                             return true;
                         }
                     }
@@ -188,6 +191,10 @@ namespace Telemetry.Tracing
                 if (_fileStream == null)
                 {
                     return false;
+                }
+                if (_count == 0)
+                {
+                    return true;
                 }
 
                 readCount = _fileStream.Read(_outputBuffer, _offset, _count);
