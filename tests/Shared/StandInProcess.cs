@@ -7,26 +7,31 @@ using System.Net.Sockets;
 namespace Tests.Shared
 {
     /// <summary>
-    /// A stand-in server of stubs/ running for one test on a free loopback port.
+    /// A stand-in server run by python3 for one test on a free loopback port.
     /// </summary>
     public sealed class StandInProcess : IDisposable
     {
         private readonly Process process;
 
-        /// <param name="script">the stand-in's script in stubs/</param>
-        /// <param name="arguments">its arguments besides the port</param>
-        public StandInProcess(string script, string arguments)
+        /// <param name="arguments">python3's arguments, {0} standing for the port; the server's first output line says it listens</param>
+        public StandInProcess(string arguments)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(RepositoryRoot, "stubs", script) + "\" --port " + Port + " " + arguments)
+            process = Process.Start(new ProcessStartInfo("python3", "-u " + string.Format(arguments, Port))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
             process.StandardOutput.ReadLine();
+        }
+
+        /// <summary>The stand-in script of stubs/, quoted.</summary>
+        public static string Stub(string script)
+        {
+            return "\"" + Path.Combine(RepositoryRoot, "stubs", script) + "\"";
         }
 
         /// <summary>The folder that holds stubs/.</summary>

@@ -91,7 +91,7 @@ namespace Telemetry.Tests
             TokenStore.ScoutToken = "";
             Assert.False(TokenStore.ScoutTokenExists);
 
-            using (var cis = new StandInProcess("cis.py", ""))
+            using (var cis = new StandInProcess(StandInProcess.Stub("cis.py") + " --port {0}"))
             {
                 Configuration.SettingsPath = WriteSettings("{ \"cisAddress\": \"http://localhost:" + cis.Port + "/\" }");
                 TokenStore.UploadGrantToken = "UG-unknown";

@@ -16,7 +16,7 @@ namespace com.obrotro.wing.core.Tests
 
         public XmlServiceStandIn(string arguments = "")
         {
-            process = new StandInProcess("xmlservice.py", "--log \"" + log + "\" " + arguments);
+            process = new StandInProcess(StandInProcess.Stub("xmlservice.py") + " --port {0} --log \"" + log + "\" " + arguments);
             Service = new MPSService(new MPSConnectionConfig("localhost:" + process.Port));
         }
 
