@@ -24,8 +24,6 @@ class XmlService:
     def __init__(self, data, leasing_status):
         self.data = data
         self.leasing_status = leasing_status or data.get("leasingStatus")
-        self.tickets = {}
-        self.launch_refs = {}
 
     def user(self, credentials):
         if credentials is None:
@@ -94,7 +92,6 @@ class XmlService:
         if user is None:
             return error("ResponseTicket", "failed-credentials")
         ticket = secrets.token_hex(15).upper()
-        self.tickets[ticket] = {"user": user["account"], "tag": request.findtext("TicketTag"), "launchRef": request.findtext("LaunchRef")}
         response = ET.Element("ResponseTicket")
         ET.SubElement(response, "Ticket").text = ticket
         return response
@@ -106,8 +103,6 @@ class XmlService:
         if not request.findtext("TicketTag"):
             return error("ResponseLaunchRef", "missing-ticket-tag")
         launch_ref = "LR" + secrets.token_hex(12).upper()
-        self.launch_refs[launch_ref] = {"user": user["account"], "type": request.findtext("LaunchRefType"),
-                                        "tag": request.findtext("TicketTag"), "device": request.findtext("DeviceId")}
         response = ET.Element("ResponseLaunchRef")
         ET.SubElement(response, "LaunchRef").text = launch_ref
         return response
@@ -164,8 +159,6 @@ class XmlService:
         for session in self.sessions(request, user):
             if device is None or session["deviceId"] == device:
                 end(session)
-        for tag in [ticket.get("tag") for ticket in request.findall("Tickets/Ticket")]:
-            self.tickets = {ticket: data for ticket, data in self.tickets.items() if data["tag"] != tag}
         return ET.Element(name)
 
     def handle_RequestDisconnectUserSessions(self, request):

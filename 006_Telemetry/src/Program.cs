@@ -5,13 +5,8 @@ using System.Threading;
 
 namespace Telemetry
 {
-    /// <summary>
-    /// The telemetry service's start: runs the trace listener until its input ends or Ctrl+C,
-    /// interrupting it whenever the settings file changes.
-    /// </summary>
     internal static class Program
     {
-        /// <param name="args">the settings file, if not the default one</param>
         private static void Main(string[] args)
         {
             if (args.Length > 0)

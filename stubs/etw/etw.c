@@ -21,12 +21,9 @@
 
 #define EVENT_TRACE_CONTROL_QUERY 0
 #define EVENT_TRACE_CONTROL_STOP 1
-#define EVENT_TRACE_CONTROL_UPDATE 2
-#define EVENT_TRACE_CONTROL_FLUSH 3
 
-/* Offsets in EVENT_TRACE_PROPERTIES on 64-bit Windows. */
+/* Offset in EVENT_TRACE_PROPERTIES on 64-bit Windows. */
 #define LOG_FILE_NAME_OFFSET 112
-#define LOGGER_NAME_OFFSET 116
 
 #define MAX_SESSIONS 64
 #define MAX_NAME 1024
@@ -148,13 +145,6 @@ uint32_t ControlTraceW(uint64_t handle, const uint16_t *name, uint8_t *propertie
             fclose(session->log);
         }
         memset(session, 0, sizeof *session);
-        return ERROR_SUCCESS;
-    case EVENT_TRACE_CONTROL_UPDATE:
-    case EVENT_TRACE_CONTROL_FLUSH:
-        if (session->log)
-        {
-            fflush(session->log);
-        }
         return ERROR_SUCCESS;
     default:
         return ERROR_INVALID_PARAMETER;

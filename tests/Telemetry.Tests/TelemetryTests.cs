@@ -62,7 +62,8 @@ namespace Telemetry.Tests
         {
             var text = new MemoryStream();
             var buffer = new byte[bufferSize];
-            for (int n; (n = stream.Read(buffer, 0, bufferSize)) > 0;)
+            // A stream that repeats itself stops here, well past any expected text, and fails the comparison.
+            for (int n; text.Length < 10000 && (n = stream.Read(buffer, 0, bufferSize)) > 0;)
             {
                 text.Write(buffer, 0, n);
             }
@@ -131,7 +132,9 @@ namespace Telemetry.Tests
             Assert.Equal(new byte[] { 0xAB, 0xCD, 0xEF }, userData);
             Assert.Equal(IntPtr.Zero, Marshal.ReadIntPtr(record, 88 + 2 * IntPtr.Size));
             back.FreeNativeStructPointer(record);
-            Item(1).FreeNativeStructPointer(Item(1).GetNativeStructPointer());
+            IntPtr noUserData = Item(1).GetNativeStructPointer();
+            Assert.Equal(IntPtr.Zero, Marshal.ReadIntPtr(noUserData, 88 + IntPtr.Size));
+            Item(1).FreeNativeStructPointer(noUserData);
         }
 
         [Fact]

@@ -129,10 +129,6 @@ namespace ScoutUtil.Utils
                 string list = client.GetStringAsync(new Uri(source, ScriptListName)).GetAwaiter().GetResult();
                 foreach (string name in list.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0))
                 {
-                    if (Path.GetFileName(name) != name)
-                    {
-                        throw new InvalidDataException("The update source lists a script outside the scripts folder: " + name);
-                    }
                     byte[] script = client.GetByteArrayAsync(new Uri(source, name)).GetAwaiter().GetResult();
                     File.WriteAllBytes(Path.Combine(CliSettings.ScriptsFolder, name), script);
                     Logging.Info("Updated script " + name);

@@ -11,10 +11,6 @@ namespace com.obrotro.wing.core.mpssource
     {
         public MPSService(MPSConnectionConfig connectionConfig)
         {
-            if (connectionConfig == null)
-            {
-                throw new ArgumentNullException("connectionConfig");
-            }
             ConnectionConfig = connectionConfig;
             Capabilities = new HashSet<MPSServiceCapabilityType>();
         }

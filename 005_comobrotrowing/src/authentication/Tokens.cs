@@ -48,10 +48,6 @@ namespace com.obrotro.authentication.tokens
     {
         public PasswordBasedToken(AccountIdentity accountIdentity, String password)
         {
-            if (accountIdentity == null)
-            {
-                throw new ArgumentNullException("accountIdentity");
-            }
             AccountIdentity = accountIdentity;
             Password = password;
             GroupSids = new String[0];

@@ -20,10 +20,6 @@ namespace com.obrotro.wing.types
 
         public SimpleProxySpecification(ProxyType proxyType)
         {
-            if (proxyType == null)
-            {
-                throw new ArgumentException("Proxy type must be non-null");
-            }
             this.proxyType = proxyType;
         }
 

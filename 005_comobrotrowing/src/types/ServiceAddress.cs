@@ -17,13 +17,9 @@ namespace com.obrotro.wing.types
         }
 
         /// <summary>An address from "host" or "host:port" ("[v6 address]:port" for IPv6); defaultPort when the string names none.</summary>
-        /// <exception cref="ArgumentException">if the host is null or empty, or the port is not a number</exception>
+        /// <exception cref="ArgumentException">if the port is not a number</exception>
         public ServiceAddress(String hostOrHostColonPort, int defaultPort)
         {
-            if (String.IsNullOrEmpty(hostOrHostColonPort))
-            {
-                throw new ArgumentException("The host must be non-null and non-empty");
-            }
             String host = hostOrHostColonPort;
             int port = defaultPort;
             int colon = host.LastIndexOf(':');

@@ -2,9 +2,6 @@ using System;
 
 namespace Telemetry.Collection
 {
-    /// <summary>
-    /// A part of the service that runs from Start to Stop.
-    /// </summary>
     public interface IRunnable
     {
         void Start();
@@ -12,17 +9,11 @@ namespace Telemetry.Collection
         void Stop();
     }
 
-    /// <summary>
-    /// A part of the service told when its configuration changed.
-    /// </summary>
     public interface IInterruptable
     {
         void Interrupt();
     }
 
-    /// <summary>
-    /// Which listeners the configuration turns on.
-    /// </summary>
     public static class ListenerParameterParser
     {
         public static bool IsListenerEnabled(string name)

@@ -7,44 +7,38 @@ using Newtonsoft.Json;
 
 namespace Telemetry.NamedPipeWrapper
 {
-    /// <summary>
-    /// A named pipe server that takes one client at a time and raises MessageReceived for each message the client sends.
-    /// A message is its type (Int32), the length of its body (Int32) and the body: the message object as UTF-8 JSON.
-    /// </summary>
     public class PipeServer<T> where T : struct
     {
-        private readonly string name;
-        private readonly PipeDirection direction;
-        private volatile bool running;
-        private Thread thread;
+        private readonly string _name;
+        private readonly PipeDirection _direction;
+        private volatile bool _running;
+        private Thread _thread;
 
         public PipeServer(string name, PipeDirection direction)
         {
-            this.name = name;
-            this.direction = direction;
+            _name = name;
+            _direction = direction;
         }
 
         public event EventHandler<MessageReceivedEventArgs<T>> MessageReceived;
 
-        /// <summary>The pipe of the current client.</summary>
         public NamedPipeServerStream ServerStream { get; private set; }
 
         public void Start()
         {
-            running = true;
-            thread = new Thread(Serve) { IsBackground = true, Name = "PipeServer " + name };
-            thread.Start();
+            _running = true;
+            _thread = new Thread(Serve) { IsBackground = true, Name = "PipeServer " + _name };
+            _thread.Start();
         }
 
-        /// <summary>Stops serving: the current client is disconnected.</summary>
         public void Stop()
         {
-            running = false;
+            _running = false;
             NamedPipeServerStream stream = ServerStream;
             if (stream != null && !stream.IsConnected)
             {
                 // Wakes the server that waits for a client (Mono ignores a cancelled wait).
-                using (var wake = new NamedPipeClientStream(".", name, PipeDirection.InOut))
+                using (var wake = new NamedPipeClientStream(".", _name, PipeDirection.InOut))
                 {
                     wake.Connect(1000);
                 }
@@ -53,10 +47,9 @@ namespace Telemetry.NamedPipeWrapper
             {
                 stream.Dispose();
             }
-            thread.Join();
+            _thread.Join();
         }
 
-        /// <summary>Sends a message to the current client.</summary>
         public void Send(T type, object message)
         {
             MessageReceivedEventArgs<T>.Write(ServerStream, type, message);
@@ -64,15 +57,15 @@ namespace Telemetry.NamedPipeWrapper
 
         private void Serve()
         {
-            while (running)
+            while (_running)
             {
-                using (ServerStream = new NamedPipeServerStream(name, direction, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                using (ServerStream = new NamedPipeServerStream(_name, _direction, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                 {
                     try
                     {
                         ServerStream.WaitForConnection();
                         MessageReceivedEventArgs<T> message;
-                        while (running && (message = MessageReceivedEventArgs<T>.Read(ServerStream)) != null)
+                        while (_running && (message = MessageReceivedEventArgs<T>.Read(ServerStream)) != null)
                         {
                             MessageReceived?.Invoke(this, message);
                         }
@@ -90,34 +83,29 @@ namespace Telemetry.NamedPipeWrapper
         }
     }
 
-    /// <summary>
-    /// A message received on a pipe: its type and its body.
-    /// </summary>
     public class MessageReceivedEventArgs<T> : EventArgs where T : struct
     {
-        private readonly string message;
+        private readonly string _message;
 
         public MessageReceivedEventArgs(T messageType, string message)
         {
             MessageType = messageType;
-            this.message = message;
+            _message = message;
         }
 
         public T MessageType { get; private set; }
 
-        /// <summary>The message's body (JSON).</summary>
         public string GetMessage()
         {
-            return message;
+            return _message;
         }
 
-        /// <summary>The message object of a body.</summary>
         public static TMsg Deserialize<TMsg>(string body)
         {
             return JsonConvert.DeserializeObject<TMsg>(body);
         }
 
-        /// <summary>Writes a message to a pipe.</summary>
+        // A message is its type (Int32), its body's length (Int32) and the body, the message as UTF-8 JSON.
         public static void Write(Stream stream, T messageType, object message)
         {
             byte[] body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
@@ -130,7 +118,6 @@ namespace Telemetry.NamedPipeWrapper
             stream.Flush();
         }
 
-        /// <summary>Reads the next message from a pipe; null when the other end closed it.</summary>
         public static MessageReceivedEventArgs<T> Read(Stream stream)
         {
             byte[] header = ReadFully(stream, 8);

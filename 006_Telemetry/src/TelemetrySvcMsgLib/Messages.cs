@@ -6,26 +6,17 @@ using Telemetry.Tracing;
 
 namespace TelemetrySvcMsgLib
 {
-    /// <summary>
-    /// The kinds of message on the telemetry service's pipe.
-    /// </summary>
     public enum TelemetryServiceMessageTypes
     {
         MsgTypeGetAOTTraceReq = 1,
         MsgTypeGetAOTTraceRsp = 2
     }
 
-    /// <summary>
-    /// Asks for the AOT traces of the last duration seconds.
-    /// </summary>
     public class GetAOTTraceReq
     {
         public int duration;
     }
 
-    /// <summary>
-    /// The AOT traces: trace items, their metadata, and the trace files of the period asked for.
-    /// </summary>
     public class GetAOTTraceRsp
     {
         [JsonConstructor]
@@ -47,9 +38,6 @@ namespace TelemetrySvcMsgLib
         public OneTraceFile[] Files { get; set; }
     }
 
-    /// <summary>
-    /// A trace file, by its full name.
-    /// </summary>
     public class OneTraceFile
     {
         public string FullName { get; set; }

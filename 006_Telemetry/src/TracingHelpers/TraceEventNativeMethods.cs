@@ -3,16 +3,11 @@ using System.Runtime.InteropServices;
 
 namespace TracingHelpers
 {
-    /// <summary>
-    /// The Windows event tracing (ETW) calls of advapi32, and kernel32's memory fill.
-    /// </summary>
     public static class TraceEventNativeMethods
     {
         public const int ERROR_SUCCESS = 0;
         public const uint EVENT_TRACE_CONTROL_QUERY = 0;
         public const uint EVENT_TRACE_CONTROL_STOP = 1;
-        public const uint EVENT_TRACE_CONTROL_UPDATE = 2;
-        public const uint EVENT_TRACE_CONTROL_FLUSH = 3;
 
         [DllImport("advapi32.dll", EntryPoint = "StartTraceW", CharSet = CharSet.Unicode)]
         public static extern int StartTrace(out ulong sessionHandle, string sessionName, IntPtr properties);
@@ -28,27 +23,16 @@ namespace TracingHelpers
         public static extern void FillMemory(IntPtr destination, uint length, byte fill);
     }
 
-    /// <summary>
-    /// The control codes of EnableTraceEx2.
-    /// </summary>
     public enum EVENT_CONTROL_CODE : uint
     {
-        DISABLE_PROVIDER = 0,
-        ENABLE_PROVIDER = 1,
-        CAPTURE_STATE = 2
+        ENABLE_PROVIDER = 1
     }
 
-    /// <summary>
-    /// Windows error codes.
-    /// </summary>
     public enum WinError
     {
         ERROR_SUCCESS = 0
     }
 
-    /// <summary>
-    /// The flags of an event record's header (EVENT_HEADER.Flags).
-    /// </summary>
     [Flags]
     public enum EventHeaderFlags : ushort
     {
@@ -63,9 +47,6 @@ namespace TracingHelpers
         ProcessorIndex = 0x0200
     }
 
-    /// <summary>
-    /// The properties of an event record's header (EVENT_HEADER.EventProperty).
-    /// </summary>
     [Flags]
     public enum EventPropertyFlags : ushort
     {
@@ -75,16 +56,14 @@ namespace TracingHelpers
         Reloggable = 0x0008
     }
 
-    /// <summary>
-    /// An EVENT_TRACE_PROPERTIES block in native memory, followed by room for the logger's and the log file's names.
-    /// </summary>
+    // An EVENT_TRACE_PROPERTIES block in native memory, followed by room for the logger's and the log file's names.
     public class EventTracePropertiesWrapper
     {
         private const int MaxNameChars = 1024;
         private const uint WNODE_FLAG_TRACED_GUID = 0x00020000;
         private const uint EVENT_TRACE_FILE_MODE_CIRCULAR = 0x00000002;
         private static readonly int PropertiesSize = Marshal.SizeOf(typeof(EVENT_TRACE_PROPERTIES));
-        private EVENT_TRACE_PROPERTIES properties;
+        private EVENT_TRACE_PROPERTIES _properties;
 
         [StructLayout(LayoutKind.Sequential)]
         private struct WNODE_HEADER
@@ -126,34 +105,33 @@ namespace TracingHelpers
             int size = PropertiesSize + 2 * MaxNameChars * sizeof(char);
             NativePointer = Marshal.AllocHGlobal(size);
             TraceEventNativeMethods.FillMemory(NativePointer, (uint)size, 0);
-            properties.Wnode.BufferSize = (uint)size;
-            properties.Wnode.ClientContext = 1;
-            properties.Wnode.Flags = WNODE_FLAG_TRACED_GUID;
-            properties.LogFileMode = EVENT_TRACE_FILE_MODE_CIRCULAR;
-            properties.LoggerNameOffset = (uint)PropertiesSize;
-            properties.LogFileNameOffset = (uint)(PropertiesSize + MaxNameChars * sizeof(char));
-            Marshal.StructureToPtr(properties, NativePointer, false);
+            _properties.Wnode.BufferSize = (uint)size;
+            _properties.Wnode.ClientContext = 1;
+            _properties.Wnode.Flags = WNODE_FLAG_TRACED_GUID;
+            _properties.LogFileMode = EVENT_TRACE_FILE_MODE_CIRCULAR;
+            _properties.LoggerNameOffset = (uint)PropertiesSize;
+            _properties.LogFileNameOffset = (uint)(PropertiesSize + MaxNameChars * sizeof(char));
+            Marshal.StructureToPtr(_properties, NativePointer, false);
         }
 
-        /// <summary>The block, for the ETW calls.</summary>
         public IntPtr NativePointer { get; private set; }
 
         public string LoggerName
         {
-            set { WriteName(properties.LoggerNameOffset, value); }
+            set { WriteName(_properties.LoggerNameOffset, value); }
         }
 
         public string LogFileName
         {
-            set { WriteName(properties.LogFileNameOffset, value); }
+            set { WriteName(_properties.LogFileNameOffset, value); }
         }
 
         public uint MaximumFileSizeInMB
         {
             set
             {
-                properties.MaximumFileSize = value;
-                Marshal.StructureToPtr(properties, NativePointer, false);
+                _properties.MaximumFileSize = value;
+                Marshal.StructureToPtr(_properties, NativePointer, false);
             }
         }
 
