@@ -76,7 +76,7 @@ namespace com.obrotro.wing.core.Tests
 
             Assert.Same(SearchStatus.PARTIAL_PERSISTENT, result.Status);
             AssertPlayedByTheDefaultPlayer(report);
-            AssertPlayedByTheDefaultPlayer(signed);
+            Assert.Null(signed.GetLaunch());
             Assert.Null(plain.GetLaunch());
             Assert.Null(result.Resources.Find(r => r.Name == "Notes").GetLaunch());
             Assert.Null(result.Resources.Find(r => r.Name == "Tool").GetLaunch());

@@ -103,6 +103,7 @@ namespace com.obrotro.wing.core.ftaprovider
                     continue;
                 }
                 // process if resource type is a document & not an application.
+                // keep app-specific properties. Also do not convert docs with stored user prefs.
                 bool isDocType = false;
                 bool isAppType = false;
                 foreach (String s in resourceTypes)
@@ -116,7 +117,12 @@ namespace com.obrotro.wing.core.ftaprovider
                         isAppType = true;
                     }
                 }
-                if (isDocType && !isAppType)
+                bool hasSSO = false;
+                if (itr.GetProperties() != null)
+                {
+                    hasSSO = itr.GetProperties().GetPropertyNames().Contains("sso");
+                }
+                if (isDocType && !isAppType && !hasSSO)
                 {
                     QueryStatus x = convertDocument(itr, env);
                     if (x.isHigherPrecedenceThan(status))

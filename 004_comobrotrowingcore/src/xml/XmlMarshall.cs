@@ -157,7 +157,7 @@ namespace com.obrotro.xml.rt
                 }
                 else if (field.Name == element.Name.LocalName)
                 {
-                    field.SetValue(value, Parse(element.Value, field.FieldType));
+                    field.SetValue(value, Parse(string.Concat(element.Nodes().OfType<XText>().Select(text => text.Value)), field.FieldType));
                 }
                 else if (field.FieldType.IsArray)
                 {

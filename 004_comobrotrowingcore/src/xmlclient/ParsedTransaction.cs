@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using com.obrotro.authentication;
@@ -124,6 +125,10 @@ namespace com.obrotro.wing.core.xmlclient
             }
             catch (WebException e)
             {
+                if (e.Response != null)
+                {
+                    e.Response.Close();
+                }
                 throw new SourceIOException("The XML service at " + http.RequestUri + " failed: " + e.Message, e);
             }
         }
@@ -135,17 +140,26 @@ namespace com.obrotro.wing.core.xmlclient
             HttpWebRequest http = CreateRequest(request, accessToken, out body);
             try
             {
-                using (Stream stream = await http.GetRequestStreamAsync())
+                // The request's Timeout holds for synchronous requests only: this one is aborted when the time is up.
+                using (var timeout = new CancellationTokenSource(ioConfig.RequestTimeout))
+                using (timeout.Token.Register(http.Abort))
                 {
-                    await stream.WriteAsync(body, 0, body.Length);
-                }
-                using (WebResponse response = await http.GetResponseAsync())
-                {
-                    return ReadResponse(response);
+                    using (Stream stream = await http.GetRequestStreamAsync())
+                    {
+                        await stream.WriteAsync(body, 0, body.Length);
+                    }
+                    using (WebResponse response = await http.GetResponseAsync())
+                    {
+                        return ReadResponse(response);
+                    }
                 }
             }
             catch (WebException e)
             {
+                if (e.Response != null)
+                {
+                    e.Response.Close();
+                }
                 throw new SourceIOException("The XML service at " + http.RequestUri + " failed: " + e.Message, e);
             }
         }

@@ -56,6 +56,11 @@ namespace com.obrotro.wing.core.xmlclient.transactions.nfuse
             
             if ("user-identity".Equals(DesiredInfo))
             {
+                if (response.UserIdentityInfo == null || response.UserIdentityInfo.ErrorId != null || response.UserIdentityInfo.MPSError != null)
+                {
+                    throw new TransactionStatusException("UserNotFound",
+                        new[] { accessToken.AccountIdentity == null ? null : accessToken.AccountIdentity.getAccount() });
+                }
                 fetchUserIdentityInformation(response.UserIdentityInfo.ID);
             }                    
         }
