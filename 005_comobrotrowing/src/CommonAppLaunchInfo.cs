@@ -35,6 +35,7 @@ namespace com.obrotro.wing
             parameters[KeyNameOfSource] = "";
             parameters[KeyCommandLine] = null;
             parameters[KeyShowDesktopViewer] = false;
+            parameters[KeyId] = null;
             parameters[KeyHasClientHostedApps] = null;
             parameters[KeyUseRTWIMode] = null;
             parameters[KeyUseConnectionBar] = null;

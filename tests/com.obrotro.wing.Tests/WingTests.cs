@@ -61,6 +61,7 @@ namespace com.obrotro.wing.Tests
             Assert.Equal("en", info.Locale.Name);
             Assert.True(info.IncludeClientName);
             Assert.Null(info.ServerAddress);
+            Assert.Null(info.Id);
             Assert.Null(info.ClientPrintingEnabled);
             Assert.Equal("8-Encrypt--Anonymous-Client--Off-On---", info.generateSessionSharingKey());
 
@@ -143,6 +144,7 @@ namespace com.obrotro.wing.Tests
             var copy = new MPSConnectionConfig(config);
             Assert.Equal(config, copy);
             Assert.Equal(config.GetHashCode(), copy.GetHashCode());
+            Assert.NotEqual(config, new MPSConnectionConfig(config) { ServiceUrl = "http://dc.example:8000/path" });
             copy.Transport = XMLServiceTransport.HTTPS;
             Assert.NotEqual(config, copy);
             copy.ServiceUrl = "http://dc.example:8000/path";
@@ -161,7 +163,8 @@ namespace com.obrotro.wing.Tests
             group.StaURLs.Add(new STAElement("https://sta1/"));
             Assert.Equal(group, new STAGroup(group));
             group.StaURLs[0].StaValidationEnabled = true;
-            Assert.NotEqual(new STAElement(group.StaURLs[0]), group.StaURLs[0]);
+            group.StaURLs[0].StaValidationSecret = "secret";
+            Assert.Equal(group.StaURLs[0], new STAElement(group.StaURLs[0]));
 
             var sta = new StaClient();
             var route = new SGConnectionRoute(new HostAndPort("gateway", 8443), sta);

@@ -280,7 +280,8 @@ namespace com.obrotro.wing.config
                    this.SSLRelayPort == other.SSLRelayPort &&
                    this.webPNPath == other.webPNPath &&
                    this.integratedWebPNPath == other.integratedWebPNPath &&
-                   this.AdminPath == other.AdminPath;
+                   this.AdminPath == other.AdminPath &&
+                   this.serviceURL == other.serviceURL;
         }
 
         /// <summary>Returns a hash code value for the object</summary>
@@ -572,14 +573,15 @@ namespace com.obrotro.wing.config
                    this.GatewayPort == other.GatewayPort &&
                    this.StaClient.Equals(other.StaClient) &&
                    this.InternalRoute.Equals(other.InternalRoute) &&
-                   this.UseSessionReliability == other.UseSessionReliability;
+                   this.UseSessionReliability == other.UseSessionReliability &&
+                   this.UseTwoTickets == other.UseTwoTickets;
         }
 
         /// <summary>Overridden Object.GetHashCode implementation</summary>
         public override int GetHashCode()
         {
             int hashCode = (this.UseSessionReliability ? 0x7D91AB3C : 0x09105BC7)
-                           ^ (this.UseSessionReliability ? 0x53A71B30 : 0x1D13E34E)
+                           ^ (this.UseTwoTickets ? 0x53A71B30 : 0x1D13E34E)
                            ^ this.GatewayAddress.GetHashCode()
                            ^ this.GatewayPort
                            ^ this.StaClient.GetHashCode()
@@ -739,6 +741,8 @@ namespace com.obrotro.wing.config
         public STAElement(STAElement orig) : this()
         {
             this.StaUrl = orig.StaUrl;
+            this.StaValidationEnabled = orig.StaValidationEnabled;
+            this.StaValidationSecret = orig.StaValidationSecret;
         }
 
         #region equals
