@@ -91,6 +91,7 @@ namespace Telemetry.Tests
             }
             TokenStore.ScoutToken = "";
             Assert.False(TokenStore.ScoutTokenExists);
+            TokenStore.ScoutToken = null;
 
             using (var cis = new StandInProcess(StandInProcess.Stub("cis.py") + " --port {0}"))
             {
@@ -152,6 +153,8 @@ namespace Telemetry.Tests
                 Assert.Equal("[" + JsonConvert.SerializeObject(metadata[0]) + ",{\"a\":1},{\"b\":[2]}]", ReadAll(new TraceStream(metadata.GetEnumerator(), null, files), size));
                 Assert.Equal("[{\"a\":1},{\"b\":[2]}]", ReadAll(new TraceStream(null, null, files), size));
             }
+            // Each cached file is closed once it is read.
+            File.Open(Path.Combine(folder, "a.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             Assert.Equal("[]", ReadAll(new TraceStream(null, null, new OneTraceFile[0]), 10));
         }
 

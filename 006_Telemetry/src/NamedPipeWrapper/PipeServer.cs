@@ -13,6 +13,7 @@ namespace Telemetry.NamedPipeWrapper
         private readonly PipeDirection _direction;
         private volatile bool _running;
         private Thread _thread;
+        private readonly object _stopLock = new object();
 
         public PipeServer(string name, PipeDirection direction)
         {
@@ -33,8 +34,13 @@ namespace Telemetry.NamedPipeWrapper
 
         public void Stop()
         {
-            _running = false;
-            NamedPipeServerStream stream = ServerStream;
+            NamedPipeServerStream stream;
+            // The worker publishes a server stream only while running: one seen here is waited on or served, and is ended below.
+            lock (_stopLock)
+            {
+                _running = false;
+                stream = ServerStream;
+            }
             if (stream != null && !stream.IsConnected)
             {
                 // Wakes the server that waits for a client (Mono ignores a cancelled wait).
@@ -59,8 +65,16 @@ namespace Telemetry.NamedPipeWrapper
         {
             while (_running)
             {
-                using (ServerStream = new NamedPipeServerStream(_name, _direction, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                using (var stream = new NamedPipeServerStream(_name, _direction, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                 {
+                    lock (_stopLock)
+                    {
+                        if (!_running)
+                        {
+                            break;
+                        }
+                        ServerStream = stream;
+                    }
                     try
                     {
                         ServerStream.WaitForConnection();

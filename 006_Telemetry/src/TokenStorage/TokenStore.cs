@@ -62,7 +62,11 @@ namespace Telemetry.TokenStorage
             {
                 using (RegistryKey tokenKey = EnsureScoutTokenKey(false))
                 {
-                    byte[] encryptedBinaryToken = (byte[])tokenKey.GetValue(ScoutUploadTokenName, string.Empty);
+                    byte[] encryptedBinaryToken = tokenKey.GetValue(ScoutUploadTokenName) as byte[];
+                    if (encryptedBinaryToken == null)
+                    {
+                        return string.Empty;
+                    }
                     var plainTextBinaryToken = ProtectedData.Unprotect(encryptedBinaryToken, null, DataProtectionScope.CurrentUser);
                     return Encoding.UTF8.GetString(plainTextBinaryToken);
                 }
@@ -77,7 +81,7 @@ namespace Telemetry.TokenStorage
                     // that seems to occur occasionally
                     if (string.IsNullOrEmpty(value))
                     {
-                        tokenKey.DeleteValue(ScoutUploadTokenName);
+                        tokenKey.DeleteValue(ScoutUploadTokenName, false);
                         return;
                     }
 

@@ -185,6 +185,7 @@ namespace Telemetry.Tracing
             {
                 if (readCount == 0 || _fileStream == null)
                 {
+                    _fileStream?.Dispose();
                     _fileStream = NextFileStream;
                 }
 
@@ -238,6 +239,15 @@ namespace Telemetry.Tracing
 
                 return null;
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _fileStream?.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         public override long Seek(long offset, SeekOrigin origin)
