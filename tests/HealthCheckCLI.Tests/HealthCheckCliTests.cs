@@ -97,13 +97,14 @@ namespace HealthCheckCLI.Tests
         {
             string source = Path.Combine(home, "source");
             Directory.CreateDirectory(source);
-            File.WriteAllText(Path.Combine(source, "index.txt"), "CheckEcho.ps1\n");
+            File.WriteAllText(Path.Combine(source, "index.txt"), "CheckEcho.ps1\n../CheckEcho.ps1\n");
             File.WriteAllText(Path.Combine(source, "CheckEcho.ps1"), "param([string] $Text)\nif ($Text) { $Text } else { Write-Error 'nothing to echo' }\n");
             using (var server = new StandInProcess("-m http.server {0} --bind 127.0.0.1 --directory \"" + source + "\""))
             {
                 File.WriteAllText(Path.Combine(home, "Settings.json"), "{ \"UpdateSource\": \"http://localhost:" + server.Port + "/\" }");
                 Assert.Equal((0, ""), Run("-updatescripts"));
                 Assert.True(File.Exists(Path.Combine(home, "Scripts", "CheckEcho.ps1")));
+                Assert.False(File.Exists(Path.Combine(home, "CheckEcho.ps1")));
                 Assert.Equal(0, Run("-script", "CheckEcho", "-Text", "hello").ExitCode);
             }
             File.WriteAllText(Path.Combine(home, "Settings.json"), "{ \"UpdateSource\": \"http://localhost:" + ClosedPort() + "/\" }");

@@ -130,7 +130,7 @@ namespace ScoutUtil.Utils
                 foreach (string name in list.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0))
                 {
                     byte[] script = client.GetByteArrayAsync(new Uri(source, name)).GetAwaiter().GetResult();
-                    File.WriteAllBytes(Path.Combine(CliSettings.ScriptsFolder, name), script);
+                    File.WriteAllBytes(Path.Combine(CliSettings.ScriptsFolder, Path.GetFileName(name)), script);
                     Logging.Info("Updated script " + name);
                 }
             }
