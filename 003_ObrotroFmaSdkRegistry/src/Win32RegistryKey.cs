@@ -16,7 +16,8 @@ namespace Obrotro.Fma.Sdk.Registry
         private readonly RegistryHive hive;
         private readonly string path;
         private readonly bool writable;
-        private readonly ManualResetEvent abortWait = new ManualResetEvent(false);
+        private readonly AutoResetEvent abortWait = new AutoResetEvent(false);
+        private volatile bool closed;
 
         public Win32RegistryKey(RegistryHive hive, string path, bool writable)
         {
@@ -145,14 +146,14 @@ namespace Obrotro.Fma.Sdk.Registry
         }
 
         /// <summary>
-        /// Waits until the key's values (and, with watchSubtree, its subkeys) change: true; or until AbortWait: false.
+        /// Waits until the key's values (and, with watchSubtree, its subkeys) change: true; or until AbortWait (also one
+        /// called before the wait began) or Close: false.
         /// Mono has no registry change notification, so the key is compared with a snapshot taken at the start.
         /// </summary>
         public bool WaitForKeyValuesChange(bool watchSubtree, RegistryNotifyFilters filter)
         {
-            abortWait.Reset();
             string snapshot = Snapshot(watchSubtree);
-            while (!abortWait.WaitOne(WatchIntervalMilliseconds))
+            while (!closed && !abortWait.WaitOne(WatchIntervalMilliseconds))
             {
                 if (Snapshot(watchSubtree) != snapshot)
                 {
@@ -169,6 +170,7 @@ namespace Obrotro.Fma.Sdk.Registry
 
         public void Close()
         {
+            closed = true;
             AbortWait();
         }
 
@@ -223,7 +225,11 @@ namespace Obrotro.Fma.Sdk.Registry
                 {
                     using (RegistryKey subkey = key.OpenSubKey(name))
                     {
-                        snapshot.Append('[').Append(name).Append(':').Append(Snapshot(subkey, true)).Append(']');
+                        // A subkey deleted since the names were listed is left out, as a change.
+                        if (subkey != null)
+                        {
+                            snapshot.Append('[').Append(name).Append(':').Append(Snapshot(subkey, true)).Append(']');
+                        }
                     }
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Obrotro.Fma.Sdk.Registry;
 using Xunit;
@@ -96,6 +97,23 @@ namespace Obrotro.Fma.Sdk.Registry.Tests
             Assert.Equal(2, access.ReadValue("Value", RegistryAccessCacheSetting.AlwaysRead));
             Assert.Equal(2, access.ReadValue("Value", RegistryAccessCacheSetting.Automatic));
             Assert.Equal("none", access.ReadValue(@"Sub\Value", RegistryAccessCacheSetting.AlwaysRead, "none"));
+        }
+
+        [Fact]
+        public void WaitForKeyValuesChangeEndsAtAnAbortAskedForBeforeItOrAClose()
+        {
+            new Settings(root, null, true).SetInt("Value", 1);
+            var key = new Win32RegistryKey(RegistryHive.LocalMachine, root, true);
+            Func<bool?> wait = () =>
+            {
+                var waiting = Task.Run(() => key.WaitForKeyValuesChange(false, RegistryNotifyFilters.ValueChange));
+                return waiting.Wait(5000) ? waiting.Result : (bool?)null;
+            };
+            key.AbortWait();
+            Assert.False(wait());
+            key.Close();
+            Assert.False(wait());
+            Assert.False(wait());
         }
 
         [Fact]
