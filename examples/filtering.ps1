@@ -1,5 +1,5 @@
 # Loads the example cmdlet into PowerShell and runs it: pwsh -File examples/filtering.ps1
-$library = Join-Path $PSScriptRoot '../002_ObrotroFmaSdkFiltering/bin/Debug/net10.0/Obrotro.Fma.Sdk.Filtering.dll'
+$library = Join-Path $PSScriptRoot '../Obrotro.Fma.Sdk.Filtering/bin/Debug/net10.0/Obrotro.Fma.Sdk.Filtering.dll'
 Add-Type -Path $library
 $cmdlet = Add-Type -Path (Join-Path $PSScriptRoot 'GetBrokerDesktopCommand.cs') -PassThru -ReferencedAssemblies $library, ([psobject].Assembly.Location), System.Runtime, System.Collections, netstandard
 Import-Module -Assembly $cmdlet[0].Assembly

@@ -1,5 +1,5 @@
 // The FTA transformer over an in-memory source, as the WING pipeline builds it (see README):
-//   csharp -nowarn:105 -r:005_comobrotrowing/bin/Debug/net48/com.obrotro.wing.dll -r:004_comobrotrowingcore/bin/Debug/net48/com.obrotro.wing.core.dll examples/InMemoryProvider.cs examples/fta.csx
+//   csharp -nowarn:105 -r:com.obrotro.wing/bin/Debug/net48/com.obrotro.wing.dll -r:com.obrotro.wing.core/bin/Debug/net48/com.obrotro.wing.core.dll examples/InMemoryProvider.cs examples/fta.csx
 // (InMemoryProvider.cs comes first: it is the caller's source provider, and imports what this script uses)
 using com.obrotro.wing.core.ftaprovider;
 using com.obrotro.wing.types;

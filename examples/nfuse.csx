@@ -1,6 +1,6 @@
 // NFuse transactions against the XML service named by XML_SERVICE (host:port; default localhost:8090), such as the
 // stand-in started with: python3 stubs/xmlservice.py --port 8090 (see README)
-//   csharp -nowarn:105 -r:System.Web -r:005_comobrotrowing/bin/Debug/net48/com.obrotro.wing.dll -r:004_comobrotrowingcore/bin/Debug/net48/com.obrotro.wing.core.dll examples/nfuse.csx
+//   csharp -nowarn:105 -r:System.Web -r:com.obrotro.wing/bin/Debug/net48/com.obrotro.wing.dll -r:com.obrotro.wing.core/bin/Debug/net48/com.obrotro.wing.core.dll examples/nfuse.csx
 using com.obrotro.authentication;
 using com.obrotro.authentication.tokens;
 using com.obrotro.wing.config;

@@ -1,5 +1,5 @@
 // Typed registry settings and DebugSupport under Mono (see README):
-//   csharp -r:003_ObrotroFmaSdkRegistry/bin/Debug/net48/Obrotro.Fma.Sdk.Registry.dll examples/registry.csx
+//   csharp -r:Obrotro.Fma.Sdk.Registry/bin/Debug/net48/Obrotro.Fma.Sdk.Registry.dll examples/registry.csx
 using System.Diagnostics;
 using Microsoft.Win32;
 using Obrotro.Fma.Sdk.Registry;

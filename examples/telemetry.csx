@@ -1,5 +1,5 @@
 // The telemetry library: the token store (with the CIS stand-in) and trace streams of the service's AOT traces (see README):
-//   TELEMETRY_SETTINGS=006_Telemetry/bin/Debug/net48/Telemetry.json csharp -r:006_Telemetry/bin/Debug/net48/Telemetry.exe -r:006_Telemetry/bin/Debug/net48/Newtonsoft.Json.dll -r:System.Security examples/telemetry.csx
+//   TELEMETRY_SETTINGS=Telemetry/bin/Debug/net48/Telemetry.json csharp -r:Telemetry/bin/Debug/net48/Telemetry.exe -r:Telemetry/bin/Debug/net48/Newtonsoft.Json.dll -r:System.Security examples/telemetry.csx
 using System.IO;
 using System.IO.Pipes;
 using Microsoft.Win32;

@@ -1,5 +1,5 @@
 // Launch info and an ICA override with the WING library under Mono (see README):
-//   csharp -r:005_comobrotrowing/bin/Debug/net48/com.obrotro.wing.dll examples/wing.csx
+//   csharp -r:com.obrotro.wing/bin/Debug/net48/com.obrotro.wing.dll examples/wing.csx
 using com.obrotro.wing;
 using com.obrotro.wing.types;
 

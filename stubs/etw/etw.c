@@ -1,7 +1,7 @@
 /*
  * Stand-in for Windows event tracing (ETW) under Mono: the advapi32 calls StartTraceW, ControlTraceW and
- * EnableTraceEx2 and kernel32's RtlFillMemory, as 006_Telemetry's TraceEventNativeMethods declares them
- * (found through the dllmap in 006_Telemetry/App.config). It does the calls' plain part: starting a session
+ * EnableTraceEx2 and kernel32's RtlFillMemory, as Telemetry's TraceEventNativeMethods declares them
+ * (found through the dllmap in Telemetry/App.config). It does the calls' plain part: starting a session
  * creates its log file, named in the EVENT_TRACE_PROPERTIES block; query, stop and enable answer as Windows
  * does for a session that is or is not running. It collects no events: the log files stay empty.
  *

@@ -36,7 +36,7 @@ namespace HealthCheckCLI.Tests
         {
             string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-            start.ArgumentList.Add(Path.Combine(StandInProcess.RepositoryRoot, "001_HealthCheckCLI", "bin", configuration, "net10.0", "HealthCheckCLI.dll"));
+            start.ArgumentList.Add(Path.Combine(StandInProcess.RepositoryRoot, "HealthCheckCLI", "bin", configuration, "net10.0", "HealthCheckCLI.dll"));
             foreach (string arg in args)
             {
                 start.ArgumentList.Add(arg);
