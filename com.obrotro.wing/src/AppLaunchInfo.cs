@@ -4,7 +4,6 @@ using System.Globalization;
 using com.obrotro.authentication;
 using com.obrotro.authentication.tokens;
 using com.obrotro.wing.types;
-using ServiceLocation = com.obrotro.wing.types.ServiceAddress;
 
 namespace com.obrotro.wing
 {
@@ -136,9 +135,9 @@ namespace com.obrotro.wing
         }
 
 
-        public ServiceLocation ServerAddress
+        public ServiceAddress ServerAddress
         {
-            get { return (ServiceLocation)getParameter(Key_serverAddress); }
+            get { return (ServiceAddress)getParameter(Key_serverAddress); }
             set { setParameter(Key_serverAddress, value); }
         }
 
