@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using com.obrotro.wing;
 using com.obrotro.wing.core.mpssource;
-using QueryStatus = com.obrotro.wing.webpn.SearchStatus;
+using com.obrotro.wing.webpn;
 using System;
 
 namespace com.obrotro.wing.core.ftaprovider
@@ -48,7 +48,7 @@ namespace com.obrotro.wing.core.ftaprovider
         {
             QueryResult resSet = await Source.findResourcesAsync(query, env);
 
-            QueryStatus status = resSet.Status;
+            SearchStatus status = resSet.Status;
             
             foreach (Resource itr in resSet.Resources)
             {
@@ -79,7 +79,7 @@ namespace com.obrotro.wing.core.ftaprovider
                 }
                 if (isDocType && !isAppType && !hasSSO)
                 {
-                    QueryStatus x = await convertDocumentAsync(itr, env);
+                    SearchStatus x = await convertDocumentAsync(itr, env);
                     if (x.isHigherPrecedenceThan(status))
                     {
                         status = x;
@@ -93,7 +93,7 @@ namespace com.obrotro.wing.core.ftaprovider
         {
             QueryResult resSet = Source.findResources(query, env);
 
-            QueryStatus status = resSet.Status;
+            SearchStatus status = resSet.Status;
             
             foreach (Resource itr in resSet.Resources)
             {
@@ -124,7 +124,7 @@ namespace com.obrotro.wing.core.ftaprovider
                 }
                 if (isDocType && !isAppType && !hasSSO)
                 {
-                    QueryStatus x = convertDocument(itr, env);
+                    SearchStatus x = convertDocument(itr, env);
                     if (x.isHigherPrecedenceThan(status))
                     {
                         status = x;
@@ -216,10 +216,10 @@ namespace com.obrotro.wing.core.ftaprovider
         /// Note on synchronization: this method is meant to be called in a threadsafe manner. We do not
         /// lock here, since we have guaranteed mutual exclusion in the caller.
         ///
-        /// Returns a QueryStatus object representing whether or not we successfully transformed, or whether
+        /// Returns a SearchStatus object representing whether or not we successfully transformed, or whether
         /// whether or not there was partial result.
         /// </summary>
-        private async Task<QueryStatus> convertDocumentAsync(Resource doc, Context env)
+        private async Task<SearchStatus> convertDocumentAsync(Resource doc, Context env)
         {
             String docPath = doc.GetAccessUrl();
             QueryResult qr = await findPlayersAsync(docPath, env);
@@ -244,10 +244,10 @@ namespace com.obrotro.wing.core.ftaprovider
         /// Note on synchronization: this method is meant to be called in a threadsafe manner. We do not
         /// lock here, since we have guaranteed mutual exclusion in the caller.
         /// 
-        /// Returns a QueryStatus object representing whether or not we successfully transformed, or whether
+        /// Returns a SearchStatus object representing whether or not we successfully transformed, or whether
         /// whether or not there was partial result.
         /// </summary>
-        private QueryStatus convertDocument(Resource doc, Context env)
+        private SearchStatus convertDocument(Resource doc, Context env)
         {
             String docPath = doc.GetAccessUrl();
             QueryResult qr = findPlayers(docPath, env);
