@@ -20,10 +20,10 @@ namespace HealthCheckCLI
         {
             try
             {
-                Logging.Info(("Entered Health Check CLI."));
+                Logging.Info("Entered Health Check CLI.");
                 Logging.Info(string.Format("Parameters: {0}", string.Join(" ", args)));
 
-                CliUtil.LogAction = (message => Console.WriteLine(message));
+                CliUtil.LogAction = message => Console.WriteLine(message);
 
                 CliUtil.ExtractBuiltInScripts();
 

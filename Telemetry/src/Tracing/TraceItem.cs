@@ -31,7 +31,7 @@ namespace Telemetry.Tracing
             if (UserDataLength > 0)
             {
                 IntPtr userDataPoint = Marshal.AllocHGlobal(UserDataLength);
-                TraceEventNativeMethods.FillMemory(userDataPoint, (uint)UserDataLength, 0);
+                TraceEventNativeMethods.FillMemory(userDataPoint, UserDataLength, 0);
                 Marshal.Copy(UserDataContents, 0, userDataPoint, UserDataLength);
                 Marshal.WriteIntPtr(rawData, 88 + IntPtr.Size, userDataPoint);
             }
@@ -310,11 +310,11 @@ namespace Telemetry.Tracing
         {
             if (i < 10)
             {
-                return (char)((int)'0' + i);
+                return (char)('0' + i);
             }
             else
             {
-                return (char)((int)'A' + (i - 10));
+                return (char)('A' + (i - 10));
             }
         }
     }

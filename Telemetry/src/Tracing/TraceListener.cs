@@ -129,11 +129,11 @@ namespace Telemetry.Tracing
         private void EnsureTraceSessionIsInitialized()
         {
             _eventTracePropertiesWrapper = new EventTracePropertiesWrapper();
-            int status = TraceEventNativeMethods.ControlTrace((ulong)0, SessionName, _eventTracePropertiesWrapper.NativePointer, TraceEventNativeMethods.EVENT_TRACE_CONTROL_QUERY);
+            int status = TraceEventNativeMethods.ControlTrace(0, SessionName, _eventTracePropertiesWrapper.NativePointer, TraceEventNativeMethods.EVENT_TRACE_CONTROL_QUERY);
             System.Diagnostics.Trace.WriteLine("EnsureTraceSessionIsInitialized: Trace Session Control Query status = " + status);
             if (status == TraceEventNativeMethods.ERROR_SUCCESS)
             {
-                status = TraceEventNativeMethods.ControlTrace((ulong)0, SessionName, _eventTracePropertiesWrapper.NativePointer, TraceEventNativeMethods.EVENT_TRACE_CONTROL_STOP);
+                status = TraceEventNativeMethods.ControlTrace(0, SessionName, _eventTracePropertiesWrapper.NativePointer, TraceEventNativeMethods.EVENT_TRACE_CONTROL_STOP);
                 System.Diagnostics.Trace.WriteLine("EnsureTraceSessionIsInitialized: Trace Session Control Stop status = " + status);
             }
 

@@ -43,7 +43,7 @@ namespace com.obrotro.wing.core.xmlclient.transactions.nfuse
             // for 'user-identity' we need to pass sids
             bool pass_sids_in_credential = QueryServiceRequiresSids(accessToken);
 
-            request.Credentials = AccessTokenConverter.accessTokenToNFuseCredentials((AccessToken)accessToken, pass_sids_in_credential, ScopeGuid);
+            request.Credentials = AccessTokenConverter.accessTokenToNFuseCredentials(accessToken, pass_sids_in_credential, ScopeGuid);
 
             request.DesiredInfo = DesiredInfo;
             
