@@ -647,8 +647,7 @@ namespace com.obrotro.wing
                     return null;
                 }
 
-                bool enabled = (isPortMappingEnabled.HasValue && isPortMappingEnabled.Value) || (isSpoolingEnabled.HasValue && isSpoolingEnabled.Value);
-                return enabled;
+                return (isPortMappingEnabled.HasValue && isPortMappingEnabled.Value) || (isSpoolingEnabled.HasValue && isSpoolingEnabled.Value);
             }
         }
 
@@ -720,10 +719,8 @@ namespace com.obrotro.wing
 			String useClientPrinterPortMapping = ICAConstants.boolToIcaConstant(this.ClientPrinterPortMapping, "");
 			String useClientPrinterSpooling = ICAConstants.boolToIcaConstant(this.ClientPrinterSpooling, "");
 
-            String sessionSharingKey = colorDepth + "-" + encryptionLevel + "-" + audioQuality + "-" + authority + "-" + userName + "-" + publisherName + "-" +
-                                       useSpecialFolderRedirection + "-" + useVirtualCOMPorts + "-" + useCOMMapping + "-" + useClientPrinterPortMapping + "-" + useClientPrinterSpooling;
-
-            return sessionSharingKey;
+            return colorDepth + "-" + encryptionLevel + "-" + audioQuality + "-" + authority + "-" + userName + "-" + publisherName + "-" +
+                   useSpecialFolderRedirection + "-" + useVirtualCOMPorts + "-" + useCOMMapping + "-" + useClientPrinterPortMapping + "-" + useClientPrinterSpooling;
         }
     }
 }

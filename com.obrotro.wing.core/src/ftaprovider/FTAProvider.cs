@@ -227,9 +227,7 @@ namespace com.obrotro.wing.core.ftaprovider
             Resource player = findBestPlayer(players, getFileExtension(docPath));
             if (player != null)
             {
-                MPSLaunch m = player.GetLaunch();
-                MPSLaunch f = new FTALaunch(m, docPath);
-                doc.SetLaunch(f);
+                doc.SetLaunch(new FTALaunch(player.GetLaunch(), docPath));
                 doc.SetResourceTypes(new String[] { "Obrotro.MPS.Document", "Obrotro.MPS.Application" });
                 doc.SetAccessClientTypes(player.GetAccessClientTypes());
             }
@@ -255,9 +253,7 @@ namespace com.obrotro.wing.core.ftaprovider
             Resource player = findBestPlayer(players, getFileExtension(docPath));
             if (player != null)
             {
-                MPSLaunch m = player.GetLaunch();
-                MPSLaunch f = new FTALaunch(m, docPath);
-                doc.SetLaunch(f);
+                doc.SetLaunch(new FTALaunch(player.GetLaunch(), docPath));
                 doc.SetResourceTypes(new String[] { "Obrotro.MPS.Document", "Obrotro.MPS.Application" });
                 doc.SetAccessClientTypes(player.GetAccessClientTypes());
             }

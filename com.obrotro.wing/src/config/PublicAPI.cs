@@ -300,9 +300,8 @@ namespace com.obrotro.wing.config
         /// <returns>an XMLConfig string</returns>
         public override string ToString()
         {
-            var output = String.Format("MPSConnectionConfig( {0}:{1}, {2}, {3}, {4}, {5}, {6} )",
+            return String.Format("MPSConnectionConfig( {0}:{1}, {2}, {3}, {4}, {5}, {6} )",
                 this.transport, this.xmlSvcAddress, this.SSLRelayPort, this.webPNPath, this.integratedWebPNPath, this.AdminPath, this.serviceURL);
-            return output;
         }
 
         /// <summary>Throws an ArgumentException if the given PN path is null or empty or doesn't start with '/'</summary>
@@ -580,13 +579,12 @@ namespace com.obrotro.wing.config
         /// <summary>Overridden Object.GetHashCode implementation</summary>
         public override int GetHashCode()
         {
-            int hashCode = (this.UseSessionReliability ? 0x7D91AB3C : 0x09105BC7)
-                           ^ (this.UseTwoTickets ? 0x53A71B30 : 0x1D13E34E)
-                           ^ this.GatewayAddress.GetHashCode()
-                           ^ this.GatewayPort
-                           ^ this.StaClient.GetHashCode()
-                           ^ this.InternalRoute.GetHashCode();
-            return hashCode;
+            return (this.UseSessionReliability ? 0x7D91AB3C : 0x09105BC7)
+                   ^ (this.UseTwoTickets ? 0x53A71B30 : 0x1D13E34E)
+                   ^ this.GatewayAddress.GetHashCode()
+                   ^ this.GatewayPort
+                   ^ this.StaClient.GetHashCode()
+                   ^ this.InternalRoute.GetHashCode();
         }
 
         /// <inheritdoc />
@@ -901,8 +899,7 @@ namespace com.obrotro.wing.util
         public static bool IsFeatureEnabled()
         {
             var featureToggleService = ServiceLocation.GetInstanceOrDefault<IFeatureToggleState>();
-            bool featureToggle = featureToggleService != null && featureToggleService.IsEnabled(HdxOverUdpFeatureToggle);
-            return featureToggle;
+            return featureToggleService != null && featureToggleService.IsEnabled(HdxOverUdpFeatureToggle);
         }
     }
 

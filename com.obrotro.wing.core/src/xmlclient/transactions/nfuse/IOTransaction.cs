@@ -79,15 +79,13 @@ namespace com.obrotro.wing.core.xmlclient.transactions.nfuse
 				throw new InternalException(InternalException.ErrorId_InternalError);
 			}
 
-			var tName = new TName { AppName = NameToAssign };
-			request.Name = tName;
+			request.Name = new TName { AppName = NameToAssign };
 			if (ClientAddress != null && ClientAddressType != null)
 			{
-				var tAddress = new TClientAddress {
+				request.ClientAddress = new TClientAddress {
 					addresstype = ClientAddressType,
 					ClientAddress = ClientAddress
 				};
-				request.ClientAddress = tAddress;
 			}
 			if (ClientCookies != null)
 			{
