@@ -17,7 +17,7 @@ namespace com.obrotro.wing.config
     {
         /// <summary>XML service endpoint address</summary>
         /// 
-        private ServiceAddress xmlSvcAddress = new ServiceAddress(80);
+        private ServiceAddress xmlSvcAddress = new ServiceAddress(DEFAULT_XML_PORT);
 
         /// <summary>XML service endpoint transport</summary>
         /// 
