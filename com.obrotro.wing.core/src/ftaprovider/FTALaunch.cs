@@ -16,14 +16,14 @@ namespace com.obrotro.wing.core.ftaprovider
         private readonly MPSLaunch mpslaunch; // this has to be the MPSResource that provides the FTA! Otherwise we could crash Wing!!!
         private readonly String docURL;
   
-        public FTALaunch(MPSLaunch m, String d)
+        public FTALaunch(MPSLaunch playerLaunch, String docUrl)
         {
-            if (m == null || d == null)
+            if (playerLaunch == null || docUrl == null)
             {
                 throw new ArgumentException("FTALaunch: constructor cannot have null argument");
             }
-            mpslaunch = m;
-            docURL = d;
+            mpslaunch = playerLaunch;
+            docURL = docUrl;
         }
 
         /// <summary>

@@ -79,10 +79,10 @@ namespace com.obrotro.wing.core.ftaprovider
                 }
                 if (isDocType && !isAppType && !hasSSO)
                 {
-                    SearchStatus x = await convertDocumentAsync(itr, env);
-                    if (x.isHigherPrecedenceThan(status))
+                    SearchStatus conversionStatus = await convertDocumentAsync(itr, env);
+                    if (conversionStatus.isHigherPrecedenceThan(status))
                     {
-                        status = x;
+                        status = conversionStatus;
                     }
                 }
             }
@@ -124,10 +124,10 @@ namespace com.obrotro.wing.core.ftaprovider
                 }
                 if (isDocType && !isAppType && !hasSSO)
                 {
-                    SearchStatus x = convertDocument(itr, env);
-                    if (x.isHigherPrecedenceThan(status))
+                    SearchStatus conversionStatus = convertDocument(itr, env);
+                    if (conversionStatus.isHigherPrecedenceThan(status))
                     {
-                        status = x;
+                        status = conversionStatus;
                     }
                 }
             }
